@@ -16,7 +16,7 @@ internal static class FileExtensions {
     }
 
     public static string GetRelativeName(this FileSystemInfo fsi, string rootDirectoryName) {
-        var index = rootDirectoryName.Length + (!rootDirectoryName.EndsWith('\\') ? 1 : 0);
+        var index = rootDirectoryName.Length + (!rootDirectoryName.EndsWith(Path.DirectorySeparatorChar) ? 1 : 0);
         if (index >= fsi.FullName.Length) {
             return "";
         }
@@ -32,7 +32,7 @@ internal static class FileExtensions {
     }
 
     public static void MoveWithRename(this FileSystemInfo fsi, string sourceRoot, string destinationRoot) {
-        var names = fsi.GetRelativeName(sourceRoot).Split('\\', StringSplitOptions.RemoveEmptyEntries).Prepend(destinationRoot).ToArray();
+        var names = fsi.GetRelativeName(sourceRoot).Split(Path.DirectorySeparatorChar, StringSplitOptions.RemoveEmptyEntries).Prepend(destinationRoot).ToArray();
         var isForward = true;
         for (int i = names.Length - 1; i <= names.Length; i++) { // 失敗したらディレクトリかどうか情報を捨ててファイルと同様に拡張子から前に戻しながら成功するまで続ける
             var name = names[i - 1];

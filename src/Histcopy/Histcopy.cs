@@ -75,8 +75,8 @@ internal class Histcopy
 
     public virtual bool Run(CancellationToken token)
     {
-        var sourceDirectoryName = $@"{(_sourceDirectoryName.StartsWith(@"\\") ? "" : @"\\?\")}{_sourceDirectoryName}";
-        var directoryName = $@"{(_destinationDirectoryName.StartsWith(@"\\") ? "" : @"\\?\")}{_destinationDirectoryName}";
+        var sourceDirectoryName = $@"{(_sourceDirectoryName.StartsWith(@"\\") || !OperatingSystem.IsWindows() ? "" : @"\\?\")}{_sourceDirectoryName}";
+        var directoryName = $@"{(_destinationDirectoryName.StartsWith(@"\\") || !OperatingSystem.IsWindows() ? "" : @"\\?\")}{_destinationDirectoryName}";
         var historyDirectoryName = Path.Combine(directoryName, _historyDirectoryName, DateTime.Now.ToString(_dateDirectoryFormat));
 
         if (!Directory.Exists(sourceDirectoryName))
@@ -119,7 +119,7 @@ internal class Histcopy
             _sourceDirectoryName = sourceDirectoryName;
             _directoryName = directoryName;
             _historyDirectoryName = historyDirectoryName;
-            _rootLength = directoryName.Length + (!directoryName.EndsWith('\\') ? 1 : 0);
+            _rootLength = directoryName.Length + (!directoryName.EndsWith(Path.DirectorySeparatorChar) ? 1 : 0);
             _root = new DirectoryItem(directoryName);
             _historyRoot = new DirectoryItem(historyDirectoryName);
             _historyMoves = [];
@@ -339,7 +339,7 @@ internal class Histcopy
             if (historyItem is null)
             {
                 // 削除時に存在するかを確認しなくて良いため削除パスで分割する
-                pathSplit = fsi.FullName[_rootLength..].Split('\\');
+                pathSplit = fsi.FullName[_rootLength..].Split(Path.DirectorySeparatorChar);
             }
             else
             {

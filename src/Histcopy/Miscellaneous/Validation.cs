@@ -52,11 +52,13 @@ internal static partial class Validation {
     /// <exception cref="Exception"></exception>
     public static string PathName(string pathName) {
         var length = Validation.PathNameRegex().Match(pathName).ValueSpan.Length;
+        if (length == 0 && !OperatingSystem.IsWindows() && pathName.StartsWith('/'))
+            length = 1;
         if (length == 0)
             throw new Exception();
 
         if (pathName.Length > length) {
-            var fileNames = pathName[length..].Split('\\');
+            var fileNames = pathName[length..].Split(Path.DirectorySeparatorChar);
             var len = fileNames.Length;
             if (fileNames[len - 1].Length == 0)
                 len--;

@@ -1,6 +1,6 @@
-namespace Histcopy.Collections;
-
 using Histcopy.Files;
+
+namespace Histcopy.Collections;
 
 using System.IO;
 

@@ -32,7 +32,7 @@ internal class VerifyFile
                                                   Log log,
                                                   CancellationToken token)
   {
-    Queue<string> seekPath = new(seekFileName.Split('\\'));
+    Queue<string> seekPath = new(seekFileName.Split(Path.DirectorySeparatorChar));
     VerifyDirectory? directory = null;
     int round = 0;
 
