@@ -730,6 +730,7 @@ internal class Histcopy
                     }
                 });
             }
+            task.Dispose();
             _log.EndProcess();
 
             // 中断されていなければ検証を完了として実行日時を更新する。

@@ -84,6 +84,10 @@ internal class FileStreamSet : IDisposable {
                 (var temp, lastBufferSet) = (lastBufferSet, bufferSet);
                 bufferSet = temp;
             }
+
+            if (lastBufferSet != null && !lastBufferSet.Equals()) {
+                return false;
+            }
         } finally {
             if (task != null) {
                 await task;
