@@ -54,7 +54,7 @@ internal class VerifyFile
 
       int? compare = seekPath.Count > 0 ? fsi.Name.CompareTo(seekPath.Peek()) : null;
 
-      if (compare is {} cmpWork1 && cmpWork1 < 0)
+      if (compare is < 0)
       {
         // 「後にある項目」はパスの前
         continue;
@@ -89,7 +89,7 @@ internal class VerifyFile
 
       string relativeName = fi.GetRelativeName(sourceDirectoryName);
       long totalLength = fi.ToLinked().Length;
-      long offset = compare is {} cmpWork2 && cmpWork2 == 0 ? Math.Clamp(seekOffset, 0L, totalLength) : 0L;
+      long offset = compare is 0 ? Math.Clamp(seekOffset, 0L, totalLength) : 0L;
       long length = Math.Min(leftLength, totalLength - offset);
       long maxReadLength = leftLength > length ? long.MaxValue : length;
 
