@@ -74,12 +74,12 @@ internal class FileStreamSet : IDisposable {
                 await task;
                 task = null;
 
-                var length0 = Math.Max(bufferSet.Length1, bufferSet.Length2);
-                if (length0 == 0) {
+                var readLength = Math.Max(bufferSet.Length1, bufferSet.Length2);
+                if (readLength == 0) {
                     break;
                 }
 
-                leftLength -= length0;
+                leftLength -= readLength;
 
                 (var temp, lastBufferSet) = (lastBufferSet, bufferSet);
                 bufferSet = temp;

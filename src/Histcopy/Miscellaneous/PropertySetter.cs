@@ -9,7 +9,7 @@ namespace Histcopy.Miscellaneous;
 internal class PropertySetter {
     private readonly object _target;
     private readonly Type _type;
-    private readonly List<Action<string>> _requiredArgumens;
+    private readonly List<Action<string>> _requiredArguments;
     public readonly List<Option> OptionList;
     private readonly Dictionary<string, Option> _optionDictionary;
 
@@ -20,7 +20,7 @@ internal class PropertySetter {
     public PropertySetter(object target) {
         this._target          = target;
         this._type            = target.GetType();
-        this._requiredArgumens = [];
+        this._requiredArguments = [];
         this.OptionList       = [];
         this._optionDictionary = [];
     }
@@ -32,7 +32,7 @@ internal class PropertySetter {
     /// <exception cref="Exception"></exception>
     public void Add(string propertyName) {
         var property = this._type.GetProperty(propertyName) ?? throw new Exception();
-        this._requiredArgumens.Add(this.CreateSetter(property));
+        this._requiredArguments.Add(this.CreateSetter(property));
     }
 
     /// <summary>
@@ -80,7 +80,7 @@ internal class PropertySetter {
     /// <param name="arguments"></param>
     /// <exception cref="Exception"></exception>
     public void Set(IEnumerable<string> arguments) {
-        var requiredArguments = new Queue<Action<string>>(this._requiredArgumens);
+        var requiredArguments = new Queue<Action<string>>(this._requiredArguments);
         Option? option = null;
         foreach (var argument in arguments) {
             if (argument.Contains('"'))
