@@ -16,7 +16,7 @@ internal class Histcopy
 {
     protected const string _historyDirectoryName = ".history";
 
-    protected const int _bufferSize = 4194304;
+    protected const int _bufferSize = BufferSet.Size;
 
     /// <summary>
     /// 並列数
